@@ -144,7 +144,7 @@ namespace RenveZo
             return Nearby;
         }
 
-        private static readonly AccessTools.FieldRef<Container, ZNetView> ContainerNView =
+        internal static readonly AccessTools.FieldRef<Container, ZNetView> ContainerNView =
             AccessTools.FieldRefAccess<Container, ZNetView>("m_nview");
 
         private static readonly MethodInfo ContainerLoad = AccessTools.Method(typeof(Container), "Load");

@@ -1,0 +1,206 @@
+using BepInEx;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+using static RenveZo.Tests.World;
+
+namespace RenveZo.Tests
+{
+    /// <summary>
+    /// One test a job, each the way a player meets it.
+    /// </summary>
+    public class JobTests
+    {
+        [Fact]
+        public void CraftingTakesCarriedMaterialsFirstAndTheRestFromAChest()
+        {
+            using var w = new World();
+            var wood = w.Item("Wood");
+            w.Carried.AddItem(wood.gameObject, 3);
+            var chest = w.Chest(5f, wood, 10);
+            var gui = w.Place<InventoryGui>("InventoryGui", 0f);
+            gui.m_selectedRecipe = new Recipe { m_item = w.Item("Club"), m_resources = new[] { Req(wood, 5) } };
+
+            gui.DoCrafting(w.Player);
+
+            Assert.Equal(0, w.Carried.CountItems("$item_wood"));
+            Assert.Equal(8, chest.GetInventory().CountItems("$item_wood"));
+            Assert.Equal(1, w.Carried.CountItems("$item_club"));
+        }
+
+        [Fact]
+        public void BuildingUsesMaterialsThatAreOnlyInAChest()
+        {
+            using var w = new World();
+            var stone = w.Item("Stone");
+            var chest = w.Chest(5f, stone, 4);
+            var piece = w.Place<Piece>("stone_wall", 2f);
+            piece.m_resources = new[] { Req(stone, 4) };
+
+            Assert.True(w.Player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
+            w.Player.ConsumeResources(piece.m_resources, 1);
+            Assert.Empty(chest.GetInventory().GetAllItems());
+        }
+
+        [Fact]
+        public void RequirementLineShowsCarriedPlusChestCounts()
+        {
+            using var w = new World();
+            var wood = w.Item("Wood");
+            w.Carried.AddItem(wood.gameObject, 3);
+            w.Chest(4f, wood, 4);
+            w.Chest(8f, wood, 5);
+
+            Assert.Equal("5/3+9", w.RequirementText(Req(wood, 5)));
+        }
+
+        [Fact]
+        public void StationsFedByHandTakeFromChests()
+        {
+            using var w = new World();
+            var (ore, coal, barley, wood) = (w.Item("CopperOre"), w.Item("Coal"), w.Item("Barley"), w.Item("Wood"));
+            var chest = w.Chest(3f, ore, 2);
+            foreach (var item in new[] { coal, barley, wood })
+                chest.GetInventory().AddItem(item.gameObject, 2);
+            var smelter = w.Place<Smelter>("smelter", 2f);
+            smelter.m_fuelItem = coal;
+            smelter.m_conversion.Add(new ItemConversion { m_from = ore, m_to = w.Item("Copper") });
+            var fermenter = w.Place<Fermenter>("fermenter", 2f);
+            fermenter.m_conversion.Add(new ItemConversion { m_from = barley, m_to = w.Item("Mead") });
+            var fire = w.Place<Fireplace>("fire_pit", 2f);
+            fire.m_fuelItem = wood;
+
+            Assert.True(smelter.OnAddOre(w.Player));
+            Assert.True(smelter.OnAddFuel(w.Player));
+            Assert.True(fermenter.Interact(w.Player, false, false));
+            Assert.True(fire.Interact(w.Player, false, false));
+
+            Assert.Equal(1, Zdo(smelter).GetInt(ZDOVars.s_queued));
+            Assert.Equal(1f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+            Assert.Equal("Barley".GetStableHashCode(), Zdo(fermenter).GetInt(ZDOVars.s_content));
+            Assert.Equal(1f, Zdo(fire).GetFloat(ZDOVars.s_fuel));
+            Assert.All(chest.GetInventory().GetAllItems(), i => Assert.Equal(1, i.m_stack));
+
+            // Carried ore goes first; the chest is only searched when the player has none.
+            w.Carried.AddItem(ore.gameObject, 1);
+            Assert.True(smelter.OnAddOre(w.Player));
+            Assert.Empty(w.Carried.GetAllItems());
+            Assert.Equal(1, chest.GetInventory().CountItems("$item_copperore"));
+        }
+
+        [Fact]
+        public void TickFeedsStationsFromChestsAndTapsReadyFermenters()
+        {
+            using var w = new World();
+            var (ore, coal, barley, wood) = (w.Item("CopperOre"), w.Item("Coal"), w.Item("Barley"), w.Item("Wood"));
+            var chest = w.Chest(3f, ore, 5);
+            foreach (var item in new[] { coal, barley, wood })
+                chest.GetInventory().AddItem(item.gameObject, 5);
+            var smelter = w.Place<Smelter>("smelter", 2f);
+            smelter.m_fuelItem = coal;
+            smelter.m_conversion.Add(new ItemConversion { m_from = ore, m_to = w.Item("Copper") });
+            var burning = w.Place<Fireplace>("fire_pit", 2f);
+            burning.m_fuelItem = wood;
+            Zdo(burning).Set(ZDOVars.s_fuel, 1f);
+            var unlit = w.Place<Fireplace>("fire_pit", 2f);
+            unlit.m_fuelItem = wood;
+            var empty = w.Place<Fermenter>("fermenter", 2f);
+            var ready = w.Place<Fermenter>("fermenter", 2f);
+            foreach (var f in new[] { empty, ready })
+            {
+                f.m_fermentationDuration = 0f;
+                f.m_conversion.Add(new ItemConversion { m_from = barley, m_to = w.Item("Mead") });
+            }
+            ready.GetComponent<ZNetView>().InvokeRPC("RPC_AddItem", "Barley".GetStableHashCode());
+
+            Time.Frame(1f);
+
+            Assert.Equal(1f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(1, Zdo(smelter).GetInt(ZDOVars.s_queued));
+            Assert.Equal(2f, Zdo(burning).GetFloat(ZDOVars.s_fuel));
+            Assert.Equal(0f, Zdo(unlit).GetFloat(ZDOVars.s_fuel));
+            Assert.Equal("Barley".GetStableHashCode(), Zdo(empty).GetInt(ZDOVars.s_content));
+            Assert.Equal(0, Zdo(ready).GetInt(ZDOVars.s_content));
+            Assert.All(chest.GetInventory().GetAllItems(), i => Assert.Equal(4, i.m_stack));
+        }
+
+        [Fact]
+        public void TickRepairsWornGearAtANearbyStation()
+        {
+            using var w = new World();
+            Localization.instance.AddWord("msg_repaired", "Отремонтировано: $1");
+            var axe = w.Item("Axe");
+            var worn = w.Carried.AddItem(axe.gameObject, 1);
+            worn.m_durability = 30f;
+            var workbench = w.Place<CraftingStation>("piece_workbench", 3f);
+            workbench.m_name = "$piece_workbench";
+            w.Db.m_recipes.Add(new Recipe { m_item = axe, m_craftingStation = workbench });
+
+            var told = Output(() => Time.Frame(1f));
+
+            Assert.Equal(100f, worn.m_durability);
+            Assert.Equal(0.7f, w.Player.GetSkills().GetSkillLevel(Skills.SkillType.Crafting), 3);
+            Assert.Contains("Отремонтировано: $item_axe", told);
+        }
+
+        [Fact]
+        public void ConflictingPluginTurnsChestCraftingOffWithAWarning()
+        {
+            using var w = new World();
+            var stone = w.Item("Stone");
+            w.Chest(3f, stone, 4);
+            var piece = w.Place<Piece>("stone_wall", 2f);
+            piece.m_resources = new[] { Req(stone, 4) };
+            var conflict = AccessTools.Field(typeof(CraftFromContainers), "_conflict");
+            conflict.SetValue(null, null);
+            Chainloader.PluginInfos["test.craftyboxes"] = new PluginInfo { Metadata = new BepInPlugin("test.craftyboxes", "CraftyBoxes", "1.0") };
+            try
+            {
+                var log = Output(() => Assert.False(w.Player.HaveRequirements(piece, Player.RequirementMode.CanBuild)));
+                Assert.Contains("[Warning", log);
+                Assert.Contains("крафт из сундуков RenveZo отключён", log);
+            }
+            finally
+            {
+                Chainloader.PluginInfos.Remove("test.craftyboxes");
+                conflict.SetValue(null, null);
+            }
+        }
+
+        [Fact]
+        public void EachFeatureSwitchedOffDoesNothing()
+        {
+            using var w = new World();
+            var (wood, coal) = (w.Item("Wood"), w.Item("Coal"));
+            w.Carried.AddItem(wood.gameObject, 3);
+            var chest = w.Chest(3f, wood, 9);
+            chest.GetInventory().AddItem(coal.gameObject, 5);
+            var smelter = w.Place<Smelter>("smelter", 2f);
+            smelter.m_fuelItem = coal;
+            var worn = w.Carried.AddItem(w.Item("Axe").gameObject, 1);
+            worn.m_durability = 30f;
+            var workbench = w.Place<CraftingStation>("piece_workbench", 3f);
+            w.Db.m_recipes.Add(new Recipe { m_item = worn.m_dropPrefab.GetComponent<ItemDrop>(), m_craftingStation = workbench });
+            var settings = new[] { RenveZoPlugin.CraftEnabled, RenveZoPlugin.ShowCounts, RenveZoPlugin.AutoFeed, RenveZoPlugin.AutoRepair };
+            try
+            {
+                RenveZoPlugin.ShowCounts.Value = false;
+                Assert.Equal("5/12", w.RequirementText(Req(wood, 5)));
+                RenveZoPlugin.CraftEnabled.Value = false;
+                Assert.Equal("5/3", w.RequirementText(Req(wood, 5)));
+                RenveZoPlugin.CraftEnabled.Value = true;
+                RenveZoPlugin.AutoFeed.Value = false;
+                RenveZoPlugin.AutoRepair.Value = false;
+                Time.Frame(1f);
+                Assert.Equal(0f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+                Assert.Equal(30f, worn.m_durability);
+            }
+            finally
+            {
+                foreach (var s in settings)
+                    s.Value = true;
+            }
+        }
+    }
+}
