@@ -12,6 +12,22 @@ namespace RenveZo.Tests
     /// </summary>
     public class JobTests
     {
+        /// <summary>
+        /// A chest with as many copper ore, coal, barley and wood each, a smelter of that ore and
+        /// coal beside it, and the brew and fuel for a fermenter and a fire.
+        /// </summary>
+        private static (Container, Smelter, ItemConversion, ItemDrop) Stock(World w, int each)
+        {
+            var (ore, coal, barley, wood) = (w.Item("CopperOre"), w.Item("Coal"), w.Item("Barley"), w.Item("Wood"));
+            var chest = w.Chest(3f, ore, each);
+            foreach (var item in new[] { coal, barley, wood })
+                chest.GetInventory().AddItem(item.gameObject, each);
+            var smelter = w.Place<Smelter>("smelter", 2f);
+            smelter.m_fuelItem = coal;
+            smelter.m_conversion.Add(new ItemConversion { m_from = ore, m_to = w.Item("Copper") });
+            return (chest, smelter, new ItemConversion { m_from = barley, m_to = w.Item("Mead") }, wood);
+        }
+
         [Fact]
         public void CraftingTakesCarriedMaterialsFirstAndTheRestFromAChest()
         {
@@ -59,15 +75,9 @@ namespace RenveZo.Tests
         public void StationsFedByHandTakeFromChests()
         {
             using var w = new World();
-            var (ore, coal, barley, wood) = (w.Item("CopperOre"), w.Item("Coal"), w.Item("Barley"), w.Item("Wood"));
-            var chest = w.Chest(3f, ore, 2);
-            foreach (var item in new[] { coal, barley, wood })
-                chest.GetInventory().AddItem(item.gameObject, 2);
-            var smelter = w.Place<Smelter>("smelter", 2f);
-            smelter.m_fuelItem = coal;
-            smelter.m_conversion.Add(new ItemConversion { m_from = ore, m_to = w.Item("Copper") });
+            var (chest, smelter, brew, wood) = Stock(w, 2);
             var fermenter = w.Place<Fermenter>("fermenter", 2f);
-            fermenter.m_conversion.Add(new ItemConversion { m_from = barley, m_to = w.Item("Mead") });
+            fermenter.m_conversion.Add(brew);
             var fire = w.Place<Fireplace>("fire_pit", 2f);
             fire.m_fuelItem = wood;
 
@@ -82,8 +92,10 @@ namespace RenveZo.Tests
             Assert.Equal(1f, Zdo(fire).GetFloat(ZDOVars.s_fuel));
             Assert.All(chest.GetInventory().GetAllItems(), i => Assert.Equal(1, i.m_stack));
 
-            // Carried ore goes first; the chest is only searched when the player has none.
-            w.Carried.AddItem(ore.gameObject, 1);
+            // Carried ore goes first, even of a later conversion; chests only when none is carried.
+            var tin = w.Item("TinOre");
+            smelter.m_conversion.Add(new ItemConversion { m_from = tin, m_to = w.Item("Tin") });
+            w.Carried.AddItem(tin.gameObject, 1);
             Assert.True(smelter.OnAddOre(w.Player));
             Assert.Empty(w.Carried.GetAllItems());
             Assert.Equal(1, chest.GetInventory().CountItems("$item_copperore"));
@@ -93,13 +105,7 @@ namespace RenveZo.Tests
         public void TickFeedsStationsFromChestsAndTapsReadyFermenters()
         {
             using var w = new World();
-            var (ore, coal, barley, wood) = (w.Item("CopperOre"), w.Item("Coal"), w.Item("Barley"), w.Item("Wood"));
-            var chest = w.Chest(3f, ore, 5);
-            foreach (var item in new[] { coal, barley, wood })
-                chest.GetInventory().AddItem(item.gameObject, 5);
-            var smelter = w.Place<Smelter>("smelter", 2f);
-            smelter.m_fuelItem = coal;
-            smelter.m_conversion.Add(new ItemConversion { m_from = ore, m_to = w.Item("Copper") });
+            var (chest, smelter, brew, wood) = Stock(w, 5);
             var burning = w.Place<Fireplace>("fire_pit", 2f);
             burning.m_fuelItem = wood;
             Zdo(burning).Set(ZDOVars.s_fuel, 1f);
@@ -110,7 +116,7 @@ namespace RenveZo.Tests
             foreach (var f in new[] { empty, ready })
             {
                 f.m_fermentationDuration = 0f;
-                f.m_conversion.Add(new ItemConversion { m_from = barley, m_to = w.Item("Mead") });
+                f.m_conversion.Add(brew);
             }
             ready.GetComponent<ZNetView>().InvokeRPC("RPC_AddItem", "Barley".GetStableHashCode());
 
