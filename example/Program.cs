@@ -24,7 +24,7 @@ namespace RenveZo.Example
             {
                 ("item_wood", "Дерево"), ("item_stone", "Камень"), ("item_copperore", "Медная руда"),
                 ("item_copper", "Медь"), ("item_coal", "Уголь"), ("item_meadbase", "Основа медовухи"),
-                ("item_mead", "Медовуха"), ("item_axe", "Топор"), ("msg_repaired", "Отремонтировано: $1"),
+                ("item_mead", "Медовуха"), ("item_axe", "Топор"), ("item_club", "Дубина"), ("msg_repaired", "Отремонтировано: $1"),
             })
                 Localization.instance.AddWord(key, text);
 
@@ -54,9 +54,10 @@ namespace RenveZo.Example
 
             var workbench = Place<CraftingStation>("piece_workbench", 2f);
             workbench.m_name = "$piece_workbench";
+            db.m_recipes.Add(new Recipe { m_item = axe, m_craftingStation = workbench });
             var recipe = new Recipe
             {
-                m_item = axe,
+                m_item = Item("Club"),
                 m_craftingStation = workbench,
                 m_resources = new[]
                 {
@@ -64,7 +65,6 @@ namespace RenveZo.Example
                     new Piece.Requirement { m_resItem = stone, m_amount = 2 },
                 },
             };
-            db.m_recipes.Add(recipe);
 
             var smelter = Place<Smelter>("smelter", 4f);
             smelter.m_fuelItem = coal;
@@ -84,12 +84,12 @@ namespace RenveZo.Example
             amount.transform.SetParent(element.transform);
             var amountText = amount.AddComponent<TMP_Text>();
             InventoryGui.SetupRequirement(element.transform, recipe.m_resources[0], player);
-            Console.WriteLine($"\nТребование «{Name(wood)}» в рецепте топора: {amountText.text}");
+            Console.WriteLine($"\nТребование «{Name(wood)}» в рецепте дубины: {amountText.text}");
 
             var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
             gui.m_selectedRecipe = recipe;
             gui.DoCrafting(player);
-            Console.WriteLine("\nПосле крафта топора (5 дерева, 2 камня):");
+            Console.WriteLine("\nПосле крафта дубины (5 дерева, 2 камня):");
             Show(player, chestA, chestB);
 
             smelter.OnAddOre(player);

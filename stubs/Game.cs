@@ -206,7 +206,6 @@ public class Skills
 {
     public enum SkillType
     {
-        None,
         Crafting,
     }
 

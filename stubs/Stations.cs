@@ -10,7 +10,6 @@ public class CraftingStation : MonoBehaviour
 
     public string m_name;
     public bool m_canRepair = true;
-    public bool m_craftRequireRoof = true;
     /// <summary>
     /// How much of the sky above is covered, from 0 to 1; the engine's ray casts that measure it
     /// are not here, so whoever places the station sets it.
@@ -21,11 +20,11 @@ public class CraftingStation : MonoBehaviour
     private void Awake() => Instances.Add(this);
 
     /// <summary>
-    /// A station that needs a roof works only under one.
+    /// A station works only under a roof.
     /// </summary>
     public bool CheckUsable(Player player, bool showMessage)
     {
-        if (!m_craftRequireRoof || m_cover >= 0.7f)
+        if (m_cover >= 0.7f)
             return true;
         if (showMessage)
             player.Message(MessageHud.MessageType.Center, "$msg_stationneedroof");
