@@ -49,10 +49,7 @@ namespace RenveZo.Tests
         public void BuildingUsesMaterialsThatAreOnlyInAChest()
         {
             using var w = new World();
-            var stone = w.Item("Stone");
-            var chest = w.Chest(5f, stone, 4);
-            var piece = w.Place<Piece>("stone_wall", 2f);
-            piece.m_resources = new[] { Req(stone, 4) };
+            var piece = w.StoneWall(4, out var chest);
 
             Assert.True(w.Player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
             w.Player.ConsumeResources(piece.m_resources, 1);
@@ -136,12 +133,7 @@ namespace RenveZo.Tests
         {
             using var w = new World();
             Localization.instance.AddWord("msg_repaired", "Отремонтировано: $1");
-            var axe = w.Item("Axe");
-            var worn = w.Carried.AddItem(axe.gameObject, 1);
-            worn.m_durability = 30f;
-            var workbench = w.Place<CraftingStation>("piece_workbench", 3f);
-            workbench.m_name = "$piece_workbench";
-            w.Db.m_recipes.Add(new Recipe { m_item = axe, m_craftingStation = workbench });
+            var worn = w.WornAxe(out _, out _);
 
             var told = Output(() => Time.Frame(1f));
 
@@ -154,10 +146,7 @@ namespace RenveZo.Tests
         public void ConflictingPluginTurnsChestCraftingOffWithAWarning()
         {
             using var w = new World();
-            var stone = w.Item("Stone");
-            w.Chest(3f, stone, 4);
-            var piece = w.Place<Piece>("stone_wall", 2f);
-            piece.m_resources = new[] { Req(stone, 4) };
+            var piece = w.StoneWall(4, out _);
             var conflict = AccessTools.Field(typeof(CraftFromContainers), "_conflict");
             conflict.SetValue(null, null);
             Chainloader.PluginInfos["test.craftyboxes"] = new PluginInfo { Metadata = new BepInPlugin("test.craftyboxes", "CraftyBoxes", "1.0") };
@@ -184,10 +173,7 @@ namespace RenveZo.Tests
             chest.GetInventory().AddItem(coal.gameObject, 5);
             var smelter = w.Place<Smelter>("smelter", 2f);
             smelter.m_fuelItem = coal;
-            var worn = w.Carried.AddItem(w.Item("Axe").gameObject, 1);
-            worn.m_durability = 30f;
-            var workbench = w.Place<CraftingStation>("piece_workbench", 3f);
-            w.Db.m_recipes.Add(new Recipe { m_item = worn.m_dropPrefab.GetComponent<ItemDrop>(), m_craftingStation = workbench });
+            var worn = w.WornAxe(out _, out _);
             var settings = new[] { RenveZoPlugin.CraftEnabled, RenveZoPlugin.ShowCounts, RenveZoPlugin.AutoFeed, RenveZoPlugin.AutoRepair };
             try
             {

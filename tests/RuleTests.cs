@@ -64,10 +64,7 @@ namespace RenveZo.Tests
         public void CountsAfterARemovalShowWhatWasTaken()
         {
             using var w = new World();
-            var stone = w.Item("Stone");
-            w.Chest(3f, stone, 5);
-            var piece = w.Place<Piece>("stone_wall", 2f);
-            piece.m_resources = new[] { Req(stone, 5) };
+            var piece = w.StoneWall(5, out _);
 
             Assert.True(w.Player.HaveRequirements(piece, Player.RequirementMode.CanBuild));
             w.Player.ConsumeResources(piece.m_resources, 1);
@@ -93,12 +90,8 @@ namespace RenveZo.Tests
         public void OnlyAUsableStationOfTheRecipeAndLevelInReachRepairs()
         {
             using var w = new World();
-            var axe = w.Item("Axe");
-            var worn = w.Carried.AddItem(axe.gameObject, 1);
-            var workbench = w.Place<CraftingStation>("piece_workbench", 3f);
-            workbench.m_name = "$piece_workbench";
-            var recipe = new Recipe { m_item = axe, m_craftingStation = workbench, m_minStationLevel = 2 };
-            w.Db.m_recipes.Add(recipe);
+            var worn = w.WornAxe(out var workbench, out var recipe);
+            recipe.m_minStationLevel = 2;
             var forge = w.Place<CraftingStation>("forge", 3f);
             forge.m_name = "$piece_forge";
             forge.m_attachedExtensions = 1;

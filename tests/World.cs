@@ -69,6 +69,33 @@ namespace RenveZo.Tests
             return chest;
         }
 
+        /// <summary>
+        /// A wall that needs that much stone, all of it in a chest 3 m away.
+        /// </summary>
+        public Piece StoneWall(int stone, out Container chest)
+        {
+            var item = Item("Stone");
+            chest = Chest(3f, item, stone);
+            var piece = Place<Piece>("stone_wall", 2f);
+            piece.m_resources = new[] { Req(item, stone) };
+            return piece;
+        }
+
+        /// <summary>
+        /// A carried axe worn to 30 of 100, and the workbench 3 m away that makes it.
+        /// </summary>
+        public ItemDrop.ItemData WornAxe(out CraftingStation workbench, out Recipe recipe)
+        {
+            var axe = Item("Axe");
+            var worn = Carried.AddItem(axe.gameObject, 1);
+            worn.m_durability = 30f;
+            workbench = Place<CraftingStation>("piece_workbench", 3f);
+            workbench.m_name = "$piece_workbench";
+            recipe = new Recipe { m_item = axe, m_craftingStation = workbench };
+            Db.m_recipes.Add(recipe);
+            return worn;
+        }
+
         public static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
         public static Piece.Requirement Req(ItemDrop item, int amount) => new Piece.Requirement { m_resItem = item, m_amount = amount };
