@@ -109,15 +109,15 @@ namespace RenveZo
                     var nview = FermNView(fm);
                     if (nview == null || !nview.IsValid())
                         continue;
-                    var status = (int)FermGetStatus.Invoke(fm, null);
-                    // Status 3 is tapped and nothing is added that tick; any status other than 0
-                    // gets no item.
-                    if (status == 3)
+                    var status = (Fermenter.Status)FermGetStatus.Invoke(fm, null);
+                    // A ready fermenter is tapped and nothing is added that tick; any status other
+                    // than empty gets no item.
+                    if (status == Fermenter.Status.Ready)
                     {
                         nview.InvokeRPC("RPC_Tap");
                         continue;
                     }
-                    if (status != 0)
+                    if (status != Fermenter.Status.Empty)
                         continue;
                     foreach (var c in fm.m_conversion)
                     {
