@@ -29,9 +29,8 @@ namespace RenveZo
             if (Worn.Count == 0)
                 return;
 
-            foreach (var inst in CraftingStation.Instances)
+            foreach (var st in CraftingStation.Instances)
             {
-                var st = inst as CraftingStation;
                 if (st == null || !st.m_canRepair) continue;
                 if ((st.transform.position - pos).sqrMagnitude > r2) continue;
                 if (!st.CheckUsable(p, false)) continue;
@@ -65,7 +64,7 @@ namespace RenveZo
             if (!stationOk)
                 return false;
             // Station level counts as at most 4 against the recipe minimum.
-            return !(Mathf.Min(st.GetLevel(true), 4) < r.m_minStationLevel);
+            return Mathf.Min(st.GetLevel(true), 4) >= r.m_minStationLevel;
         }
     }
 }
