@@ -120,26 +120,26 @@ namespace RenveZo
             // Zero when no Game instance exists.
             var playerId = Game.instance != null ? Game.instance.GetPlayerProfile().GetPlayerID() : 0L;
 
-            var tmp = new List<KeyValuePair<float, Container>>();
-            var conts = RenveZoPlugin.Containers;
+            var byDistance = new List<KeyValuePair<float, Container>>();
+            var containers = RenveZoPlugin.Containers;
             // Walks backwards so destroyed containers can be removed from the shared list in
             // place.
-            for (var i = conts.Count - 1; i >= 0; i--)
+            for (var i = containers.Count - 1; i >= 0; i--)
             {
-                var c = conts[i];
+                var c = containers[i];
                 if (c == null)
                 {
-                    conts.RemoveAt(i);
+                    containers.RemoveAt(i);
                     continue;
                 }
                 var d = (c.transform.position - pos).sqrMagnitude;
                 if (d > r2 || !RenveZoPlugin.IsUsable(c, playerId))
                     continue;
-                tmp.Add(new KeyValuePair<float, Container>(d, c));
+                byDistance.Add(new KeyValuePair<float, Container>(d, c));
             }
             // Sorted by squared distance, so the closest chests are drained first.
-            tmp.Sort((a, b) => a.Key.CompareTo(b.Key));
-            foreach (var kv in tmp)
+            byDistance.Sort((a, b) => a.Key.CompareTo(b.Key));
+            foreach (var kv in byDistance)
                 Nearby.Add(kv.Value);
             return Nearby;
         }
@@ -337,10 +337,10 @@ namespace RenveZo
                 return;
             foreach (var c in GetNearby())
             {
-                var inv2 = c != null ? c.GetInventory() : null;
-                if (inv2 == null)
+                var chestInv = c != null ? c.GetInventory() : null;
+                if (chestInv == null)
                     continue;
-                foreach (var item in inv2.GetAllItems())
+                foreach (var item in chestInv.GetAllItems())
                 {
                     if (item?.m_shared == null) continue;
                     var match = isPrefabName

@@ -20,7 +20,7 @@ namespace RenveZo
             if (!__result || !RenveZoPlugin.ShowCounts.Value || req?.m_resItem == null)
                 return;
             if (!CraftFromContainers.TryGetCounts(req.m_resItem.m_itemData.m_shared.m_name,
-                out var inv, out var chests))
+                out var inInventory, out var inChests))
                 return;
 
             var amountText = elementRoot.Find("res_amount")?.GetComponent<TMP_Text>();
@@ -31,8 +31,8 @@ namespace RenveZo
             // "5/12" becomes "5/3+9": the part before the slash stays. With no slash, or a slash
             // at the start, the counts are appended in parentheses.
             amountText.text = slash > 0
-                ? $"{t.Substring(0, slash)}/{inv}+{chests}"
-                : $"{t} ({inv}+{chests})";
+                ? $"{t.Substring(0, slash)}/{inInventory}+{inChests}"
+                : $"{t} ({inInventory}+{inChests})";
         }
     }
 }
