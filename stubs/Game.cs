@@ -280,26 +280,21 @@ public class Player : MonoBehaviour
     /// <summary>
     /// With discover the player need only hold some of each resource, else the whole amount.
     /// </summary>
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
-    {
-        foreach (var res in recipe.m_resources)
-        {
-            var name = res.m_resItem.m_itemData.m_shared.m_name;
-            if (discover ? !m_inventory.HaveItem(name) : m_inventory.CountItems(name) < res.m_amount * amount)
-                return false;
-        }
-        return true;
-    }
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1) =>
+        Holds(recipe.m_resources, !discover, amount);
 
     /// <summary>
     /// Building needs the whole amount; knowing or almost building a piece needs some of each.
     /// </summary>
-    public bool HaveRequirements(Piece piece, RequirementMode mode)
+    public bool HaveRequirements(Piece piece, RequirementMode mode) =>
+        Holds(piece.m_resources, mode == RequirementMode.CanBuild, 1);
+
+    private bool Holds(Piece.Requirement[] resources, bool whole, int amount)
     {
-        foreach (var res in piece.m_resources)
+        foreach (var res in resources)
         {
             var name = res.m_resItem.m_itemData.m_shared.m_name;
-            if (mode == RequirementMode.CanBuild ? m_inventory.CountItems(name) < res.m_amount : !m_inventory.HaveItem(name))
+            if (whole ? m_inventory.CountItems(name) < res.m_amount * amount : !m_inventory.HaveItem(name))
                 return false;
         }
         return true;
